@@ -1,0 +1,111 @@
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using Oblatix.ManicTime.Client.Timelines.Messaging;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Json;
+using Microsoft.Identity.Client;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class Office365CalendarService
+    {
+        private readonly Office365Authentication _authentication;
+        private readonly Office365Credentials _credentials;
+
+        private readonly TimelinesMessageClient _timelinesMessageClient;
+
+        public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient)
+        {
+            _credentials = globCredentials;
+            _authentication = authentication;
+            _timelinesMessageClient = timelinesMessageClient;
+        }
+        public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
+        {
+            // The dates are formatted with the current culture's default DateTime format, not a
+            // fixed ISO form.
+            var message = $"/me/calendarview?startDateTime={from}&endDateTime={to}";
+            var result = await SendAsync(message, timeline).ConfigureAwait(false);
+
+            var value = JToken.Parse(result)["value"];
+            // Returns null, not an empty array, when the response has no "value" property.
+            return value is null
+                ? null
+                : JsonConvert.DeserializeObject<Office365CalendarItem[]>(value.ToString(), JsonSettings.Default);
+        }
+        
+        private async Task EnsureValidCredentials(ExchangeCalendarTimeline timeline)
+        {
+            // Refreshes while more than two minutes remain before expiry, so a token cannot lapse
+            // between this check and the request that uses it.
+            if (_credentials.ValidUntilUtc >= DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
+                return;
+
+            // With no serialized token cache there is nothing to refresh silently, so a full
+            // interactive sign-in runs instead.
+            if (_credentials.SerializedTokenCache is null)
+                await _authentication.AuthenticateAsync().ConfigureAwait(false);
+            else
+                await _authentication.RefreshTokenSilentlyAsync(false).ConfigureAwait(false);
+
+            // New credentials are written to the timeline only when one is passed; otherwise they
+            // remain only in the shared credentials object.
+            if (timeline is not null)
+                SaveCredentialsInTimeline(timeline);
+        }
+
+        public async Task<Office365TimeZoneSetting> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
+        {
+            var message = "/me/mailboxsettings/timezone";
+            var result = await SendAsync(message, timeline).ConfigureAwait(false);
+
+            return new Office365TimeZoneSetting(JsonConvert.DeserializeObject<Office365TimeZoneSettingDto>(result, JsonSettings.Default).value);
+        }
+
+        public async Task<string> SendAsync(string url, ExchangeCalendarTimeline timeline = null)
+        {
+            await EnsureValidCredentials(timeline).ConfigureAwait(false);
+            AuthenticationHeaderValue headerValue = new AuthenticationHeaderValue("Bearer", _credentials.AccessToken);
+            HttpClient client = new HttpClient();
+            using (client)
+            {
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                // Asks the service to return event times in UTC rather than the mailbox's own time
+                // zone.
+                client.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
+                client.DefaultRequestHeaders.Authorization = headerValue;
+                HttpResponseMessage res = await client.GetAsync(url).ConfigureAwait(false);
+                var ressult = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
+
+                // The body is read before the status check so a failure message can include the
+                // service's error text.
+                if (!res.IsSuccessStatusCode)
+                    throw new Exception($"Request: {url} failed:{Environment.NewLine} Statues: {res.StatusCode}{Environment.NewLine} Message: {ressult}");
+
+                return ressult;
+            }
+        }
+
+        private void SaveCredentialsInTimeline(ExchangeCalendarTimeline timeline)
+        {
+            timeline.AccessToken = _credentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);
+            // Copies each cache byte into an int, one element per byte, so the stored array has
+            // the same length as the token cache. Throws if SerializedTokenCache is null.
+            timeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(item => (int)item).ToArray();
+            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
+            // Blocks on the save so the timeline's Timestamp is updated from the server reply
+            // before the refreshed token is used.
+            var response = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
+            timeline.Timestamp = response.Timestamp;
+        }
+    }
+}
