@@ -104,6 +104,23 @@ public class JumpListRecentFileRetriever {
   }
 
   /// <summary>
+  /// The most recent jump-list file of the process that matches the title: first in the process's
+  /// own jump list, once its app id is known, else in all of them. RetriedAlready is true when
+  /// all jump lists had to be searched.
+  /// </summary>
+  public (string? FileName, bool RetriedAlready) GetRecentFilePathDocument(string title, int processId) {
+    var knownJumpList = GetCachedJumpList(processId);
+    var (appId, recentFilePath, _) = knownJumpList is not null
+      ? RetrieveMostRecentFileMatchingTitle(knownJumpList, title)
+      : RetrieveMostRecentFileMatchingTitle(title);
+    if (appId is not null) {
+      appIdCache.AddOrUpdate(processId, appId);
+    }
+
+    return (recentFilePath, knownJumpList is null || appId != knownJumpList.AutomaticDestination.AppId.AppId);
+  }
+
+  /// <summary>
   /// Retrieves the most recent file from the jump lists that matches the given title.
   /// </summary>
   /// <param name="title">Title to match</param>

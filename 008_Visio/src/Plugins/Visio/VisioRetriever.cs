@@ -23,7 +23,7 @@ public class VisioRetriever : DocumentRetreiverBase
     /// <summary>
     /// Returns null when no active document name is available.
     /// </summary>
-    private DocumentInfo? GetActiveDocumentsInfo()
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
     {
 	DocumentInfo? document = null;
 	dynamic? visioApp = null;
