@@ -9,9 +9,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.ExceptionHandling;
-using Finkit.ManicTime.Shared.WindowsInterop;
-using ManicTimePluginApi;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

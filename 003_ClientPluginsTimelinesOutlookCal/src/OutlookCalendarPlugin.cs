@@ -1,4 +1,6 @@
-using Finkit.ManicTime.Client.Powershell.Queries.Popups.MinimumDuration;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -31,7 +33,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         public OutlookCalendarPlugin(
             ITranslator translator,
-            TimelineTypeFactory timelineTypeFactory)
+            TimelineTypeFactory timelineTypeFactory,
+            ISourceTypeRegistry sourceTypeRegistry,
+            OutlookCalendarDayViewLoader loader,
+            OutlookCalendarActivityFetcher activityFetcher,
+            Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel)
         {
             // Mutates the shared type object, so every timeline of this type sees these delegates.
             var timelineType = TimelineType.Get(TimelineTypeName);
@@ -53,6 +59,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         return t.TimelineType.GetDefaultDisplayName();
                     }));
+
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, activityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(PluginNameKey)));
         }
     }
     /// <summary>
@@ -64,6 +75,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 
         }
     }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -139,6 +140,7 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         }
 
         public static explicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
+        public static implicit operator DayStartShift(TimeSpan shift) => new(shift);
     }
 
     public static class WindowsDayStartShiftHelper
@@ -183,6 +185,16 @@ namespace Finkit.ManicTime.Shared.Helpers
     public static class ColorHelper
     {
         public static int RgbValuesToColor(int r, int g, int b) => (r << 16) | (g << 8) | b;
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A random colour seeded by the key, so one key always gets the same colour.</summary>
+        public static int GetRandomColor(string key)
+        {
+            var random = new Random(key.Aggregate(17, (hash, c) => hash * 31 + c));
+            return ColorHelper.RgbValuesToColor(random.Next(256), random.Next(256), random.Next(256));
+        }
     }
 
     public static class EnumerableHelper

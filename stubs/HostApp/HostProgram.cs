@@ -32,7 +32,7 @@ public class HostProgram
     /// <summary>The parts the host loads, by assembly name.</summary>
     public static readonly string[] Parts =
     {
-        "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
+        "ClientPlugins.Timelines.OutlookCalendar", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
     };
 
     public IServiceProvider Services { get; }
@@ -62,14 +62,14 @@ public class HostProgram
         var contexts = assemblies.ToDictionary(a => a, a => CreateContext(dataDir, a.GetName().Name));
         foreach (var assembly in assemblies)
         {
-            foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                 ((IServiceConfigurator)Create(type, null, contexts[assembly])).ConfigureServices(services);
         }
 
         Services = services.BuildServiceProvider();
         foreach (var assembly in assemblies)
         {
-            foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 Plugins.Add(Create(type, Services, contexts[assembly]));
         }
     }
@@ -77,6 +77,19 @@ public class HostProgram
     public static HostProgram Start(string dataDir, TimeSpan dayStartShift, bool jumpListsEnabled)
     {
         return new HostProgram(dataDir, dayStartShift, jumpListsEnabled);
+    }
+
+    /// <summary>The views need WPF, which does not run here: their types are left out.</summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            return e.Types.Where(t => t != null);
+        }
     }
 
     private static PluginContext CreateContext(string dataDir, string name)
@@ -149,6 +162,19 @@ public class HostProgram
     }
 
     public static int Main(string[] args)
+    {
+        try
+        {
+            return Run(args);
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine($"failed: {e.GetBaseException().Message}");
+            return 1;
+        }
+    }
+
+    private static int Run(string[] args)
     {
         var host = Start(Setting("HOST_DATA_DIR", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TimeTrackerHost")),
             TimeSpan.Parse(Setting("HOST_DAY_START_SHIFT", "00:00")), Setting("HOST_JUMP_LISTS", "false") == "true");
