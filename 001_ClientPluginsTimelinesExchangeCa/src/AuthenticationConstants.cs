@@ -6,6 +6,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public const string ReplyUri = "http://localhost";
 
         /// <summary>
+        /// The calendar API that the requests' paths are relative to.
+        /// </summary>
+        public static string CalendarApiBaseAddress = "https://graph.microsoft.com/v1.0";
+
+        /// <summary>
         /// Scopes requested for every token; silent refresh asks for this same set, so changes may
         /// force users to sign in again.
         /// </summary>

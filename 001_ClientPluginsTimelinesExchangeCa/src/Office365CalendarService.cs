@@ -1,8 +1,10 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Json;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Json;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -28,6 +30,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             _authentication = authentication;
             _timelinesMessageClient = timelinesMessageClient;
         }
+        /// <summary>
+        /// The timeline's appointments from one local time to another. A token stored on the
+        /// timeline is loaded first, so a restarted host uses it.
+        /// </summary>
+        public Activity[] GetAppointments_Office365(Timeline timeline, DateTime from, DateTime to, string query, bool matchAll)
+        {
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+            return ExchangeCalendarImporter.GetEvents(exchangeTimeline, _credentials.GetNewGroup, _credentials.GetNewActivity, from, to, this,
+                _credentials.DecryptPassword, _credentials.DayStartShift);
+        }
+
+        /// <summary>
+        /// The appointments from the start of one host day to the start of another.
+        /// </summary>
+        public Activity[] GetAppointments_Office365(Timeline timeline, int startDate, int endDate, string query, bool matchAll)
+        {
+            return GetAppointments_Office365(timeline, startDate.AsStartDateTime(_credentials.DayStartShift),
+                endDate.AsStartDateTime(_credentials.DayStartShift), query, matchAll);
+        }
+
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
         {
             // The dates are formatted with the current culture's default DateTime format, not a
@@ -82,7 +107,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // zone.
                 client.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
                 client.DefaultRequestHeaders.Authorization = headerValue;
-                HttpResponseMessage res = await client.GetAsync(url).ConfigureAwait(false);
+                HttpResponseMessage res = await client.GetAsync(AuthenticationConstants.CalendarApiBaseAddress + url).ConfigureAwait(false);
                 var ressult = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 // The body is read before the status check so a failure message can include the

@@ -1,5 +1,10 @@
 using System;
 using System.Linq;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
 using Microsoft.Identity.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -12,6 +17,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         internal byte[] SerializedTokenCache { get; private set; }
 
         internal string SerializedTokenCacheFormat { get; private set; }
+
+        internal Func<Group> GetNewGroup { get; private set; }
+        internal Func<Activity> GetNewActivity { get; private set; }
+        internal Func<string, string> DecryptPassword { get; private set; }
+        internal TimeSpan DayStartShift { get; private set; }
+
+        /// <summary>
+        /// Keeps on the credentials what the next fetch needs: the entity factories, password
+        /// decryption and the day start shift of the current settings.
+        /// </summary>
+        public static void Update(Office365Credentials credentials, GlobalAppSettings globalAppSettings, IPE ipe,
+            Func<Group> newGroup, Func<Activity> newActivity, LogDestination logDestination)
+        {
+            credentials.GetNewGroup = newGroup;
+            credentials.GetNewActivity = newActivity;
+            credentials.DecryptPassword = ipe.Decrypt;
+            credentials.DayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
+        }
 
         public Office365Credentials(DateTimeOffset validUntilUtc, string accessToken, string email, byte[] serializedTokenCache)
         {

@@ -122,7 +122,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             if (!Properties.TryGetValue(key, out var value) || value == null)
                 return default;
-            return value is JToken token ? token.ToObject<T>() : (T)value;
+            return value is T typed ? typed : JToken.FromObject(value).ToObject<T>();
         }
     }
 

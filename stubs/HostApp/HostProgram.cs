@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views;
@@ -32,7 +34,7 @@ public class HostProgram
     /// <summary>The parts the host loads, by assembly name.</summary>
     public static readonly string[] Parts =
     {
-        "ClientPlugins.Timelines.OutlookCalendar", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
+        "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
     };
 
     public IServiceProvider Services { get; }
@@ -122,7 +124,7 @@ public class HostProgram
         timeline.DisplayName = (string)file["displayName"];
         timeline.TimelineKey = (string)file["timelineKey"];
         foreach (var property in (JObject)file["properties"] ?? new JObject())
-            timeline.Properties[property.Key] = property.Value;
+            timeline.Properties[property.Key] = property.Value is JValue value ? value.Value : property.Value;
         return timeline;
     }
 
@@ -163,6 +165,8 @@ public class HostProgram
 
     public static int Main(string[] args)
     {
+        AuthenticationConstants.CalendarApiBaseAddress = Setting("HOST_OFFICE365_API", AuthenticationConstants.CalendarApiBaseAddress);
+        ExchangeCalendarService.ServiceAddress = new Uri(Setting("HOST_EXCHANGE_URL", ExchangeCalendarService.ServiceAddress.ToString()));
         try
         {
             return Run(args);

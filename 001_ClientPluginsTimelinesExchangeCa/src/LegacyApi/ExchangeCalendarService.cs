@@ -12,9 +12,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     /// </summary>
     public class ExchangeCalendarService
     {
+        public static Uri ServiceAddress { get; set; } = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            Uri url = ServiceAddress;
 
             BasicHttpBinding binding = new BasicHttpBinding();
             // Transport security means HTTPS carries the credentials; basic credentials are only

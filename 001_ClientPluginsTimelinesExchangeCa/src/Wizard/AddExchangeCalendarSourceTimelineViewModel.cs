@@ -1,16 +1,13 @@
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Main.Wizards;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
-using Finkit.ManicTime.Common.Exceptions;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.TimelineProcessing;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
@@ -18,6 +15,7 @@ using Finkit.ManicTime.Shared.Logging;
 using Microsoft.Identity.Client;
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -153,9 +151,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                     ? Translation.Current["Timeline"]
                     : State.EditedTimeline.DisplayName;
-                // The interval is shown in seconds, so a stored five-minute interval appears as
-                // "300", not as the default "5".
-                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
+                // The interval is shown in minutes, as it is entered and saved.
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalMinutes.ToString();
                 // Global credentials are only replaced when the stored timeline has a token, so
                 // the connection test below can use them.
                 if (timeline.AccessToken != null)
@@ -232,6 +229,38 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 
 
+
+        /// <summary>
+        /// False until a connection test succeeded; else the new or edited timeline gets the
+        /// page's values and the signed-in credentials, and is added to or updated in the state.
+        /// </summary>
+        private bool IsOkToSave()
+        {
+            if (!IsAuthSuccess)
+            {
+                return false;
+            }
+
+            var timeline = (ExchangeCalendarTimeline)(State.EditedTimeline ?? _timelineFactory.Create(
+                ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName));
+            timeline.DisplayName = Title;
+            timeline.UpdateInterval = TimeSpan.FromMinutes(int.Parse(UpdateInterval));
+            timeline.Color = ProcessColor();
+            timeline.AccessToken = _credentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);
+            timeline.SerializedTokenCache = _credentials.SerializedTokenCache?.Select(item => (int)item).ToArray();
+            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
+
+            if (State.EditedTimeline == null)
+            {
+                State.AddTimeline(timeline);
+            }
+            else
+            {
+                State.UpdateTimeline(timeline);
+            }
+            return true;
+        }
 
         /// <summary>
         /// An edited timeline keeps its own colour; a new one gets the fixed RGB 54, 67, 144.
