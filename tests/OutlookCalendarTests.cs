@@ -22,7 +22,7 @@ public class OutlookCalendarTests
     [Fact]
     public void TheLoaderReportsAFailingTimelineWithANullResultAndItsException()
     {
-        var timeline = Host.LoadTimeline(File.ReadAllText("../../../../stubs/samples/outlook-timeline.json"));
+        var timeline = Host.LoadTimeline(File.ReadAllText(CalendarServicesFixture.Repo("stubs/samples/outlook-timeline.json")));
         var (result, error) = Host.LoadDayView(timeline, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15));
         Assert.Null(result);
         Assert.NotNull(error);

@@ -176,9 +176,23 @@ namespace Finkit.ManicTime.Shared.Helpers
 {
     public static class ThreadHelper
     {
+        /// <summary>Raised with the exception of a work item that failed; the failure is also logged.</summary>
+        public static event Action<Exception> WorkItemFailed;
+
         public static void QueueUserWorkItem(Action action)
         {
-            ThreadPool.QueueUserWorkItem(_ => action());
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    Logging.ApplicationLog.WriteError(e);
+                    WorkItemFailed?.Invoke(e);
+                }
+            });
         }
     }
 

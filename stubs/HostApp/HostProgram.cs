@@ -22,6 +22,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -132,9 +133,18 @@ public class HostProgram
     public (DayViewLoadResult Result, Exception Error) LoadDayView(Timeline timeline, DateTime from, DateTime to)
     {
         var done = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
-        Registry.DayViewLoaders[timeline.TimelineType.Name].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
-            from, to, (results, error) => done.TrySetResult((results.GetValueOrDefault(timeline), error)));
-        return done.Task.Result;
+        Action<Exception> failed = e => done.TrySetResult((null, e));
+        ThreadHelper.WorkItemFailed += failed;
+        try
+        {
+            Registry.DayViewLoaders[timeline.TimelineType.Name].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
+                from, to, (results, error) => done.TrySetResult((results.GetValueOrDefault(timeline), error)));
+            return done.Task.Result;
+        }
+        finally
+        {
+            ThreadHelper.WorkItemFailed -= failed;
+        }
     }
 
     public IEnumerable<Activity> Search(Timeline timeline, DateTime firstDay, DateTime lastDay, string query)
