@@ -8,7 +8,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     using Finkit.ManicTime.Plugins.Timelines;
     using Finkit.ManicTime.Shared.AppSettings;
     using Finkit.ManicTime.Shared.DayStartShifting;
-    using Finkit.ManicTime.Shared.Time;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -5,7 +5,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
-using Finkit.ManicTime.Shared.Time;
 using System;
 using System.Collections.Generic;
 using System.Linq;

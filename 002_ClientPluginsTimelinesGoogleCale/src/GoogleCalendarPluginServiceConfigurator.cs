@@ -1,7 +1,7 @@
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Client;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -24,6 +24,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarImporter>();
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

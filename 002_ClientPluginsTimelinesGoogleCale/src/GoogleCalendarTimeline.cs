@@ -1,27 +1,12 @@
-using Oblatix.ManicTime.Client.Main.Plugins.Timelines;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Extensions;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Milestones;
-using Oblatix.ManicTime.Shared.RawTimelineData;
-using Oblatix.ManicTime.Shared.RawTimelineData.Data;
-using Oblatix.ManicTime.Shared.RawTimelineData.Info;
-using Oblatix.ManicTime.Utils;
+using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using Google.Apis.Util;
-using Oblatix.ManicTime.Common.FormFields;
-using Oblatix.ManicTime.Common.Forms;
 using System;
 using System.Collections.Concurrent;
-using Oblatix.ManicTime.Plugins.Timelines.TimelineConfiguration;
-using Oblatix.ManicTime.Common.Timelines.Configuration.Forms;
-using Oblatix.ManicTime.Client.Main;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Extensions.FormFields;
 using System.Windows.Controls;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -30,7 +15,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     /// Timeline that carries its own settings in the base Properties bag instead of in fields, so
     /// the values travel with whatever reads or stores that bag.
     /// </summary>
-    public class GoogleCalendarTimeline : Oblatix.ManicTime.Plugins.Timelines.Timeline
+    public class GoogleCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
     {
         public int GroupColor
         {

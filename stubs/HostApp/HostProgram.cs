@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views;
@@ -35,7 +36,7 @@ public class HostProgram
     /// <summary>The parts the host loads, by assembly name.</summary>
     public static readonly string[] Parts =
     {
-        "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
+        "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.MsProject", "Plugins.Visio"
     };
 
     public IServiceProvider Services { get; }
@@ -147,9 +148,11 @@ public class HostProgram
         }
     }
 
+    /// <summary>The registered fetcher's activities; the host filters them by the query's text.</summary>
     public IEnumerable<Activity> Search(Timeline timeline, DateTime firstDay, DateTime lastDay, string query)
     {
-        return Registry.ActivityFetchers[timeline.TimelineType.Name].Enumerate(timeline, firstDay.AsLocalDate(), lastDay.AsLocalDate(), query, false);
+        return Registry.ActivityFetchers[timeline.TimelineType.Name].Enumerate(timeline, firstDay.AsLocalDate(), lastDay.AsLocalDate(), query, false)
+            .Where(a => string.IsNullOrEmpty(query) || a.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Asks every document retriever in call order; one that throws is reported and the next one is asked.</summary>
@@ -176,6 +179,7 @@ public class HostProgram
     public static int Main(string[] args)
     {
         AuthenticationConstants.CalendarApiBaseAddress = Setting("HOST_OFFICE365_API", AuthenticationConstants.CalendarApiBaseAddress);
+        GoogleCalendarService.BaseAddress = Setting("HOST_GOOGLE_API", GoogleCalendarService.BaseAddress);
         ExchangeCalendarService.ServiceAddress = new Uri(Setting("HOST_EXCHANGE_URL", ExchangeCalendarService.ServiceAddress.ToString()));
         try
         {

@@ -15,6 +15,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 public class CalendarServices : IAsyncDisposable
@@ -54,7 +55,9 @@ public class CalendarServices : IAsyncDisposable
 
     public static async Task<CalendarServices> StartAsync(string dataFile, int httpPort = 0, int httpsPort = 0)
     {
-        var services = new CalendarServices(JObject.Parse(File.ReadAllText(dataFile)), httpPort, httpsPort);
+        var services = new CalendarServices(
+            JsonConvert.DeserializeObject<JObject>(File.ReadAllText(dataFile), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }),
+            httpPort, httpsPort);
         await services.app.StartAsync();
         services.HttpAddress = services.app.Urls.First(u => u.StartsWith("http:"));
         services.HttpsAddress = services.app.Urls.First(u => u.StartsWith("https:"));

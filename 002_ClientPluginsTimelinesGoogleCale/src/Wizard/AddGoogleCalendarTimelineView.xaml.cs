@@ -1,7 +1,4 @@
-using Oblatix.ManicTime.Client.Main;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Extensions;
+using Finkit.ManicTime.Client.Main.Views;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Services;

@@ -267,9 +267,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (credential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendar", "GoogleCalendarTimeline");
+                timeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.SourceTypeName, GoogleCalendarPlugin.TimelineTypeName);
                 timeline.TimelineKey = guid;
-                timeline.SourceTypeName = "GoogleCalendar";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.SourceAddress = "";
             }
             else
