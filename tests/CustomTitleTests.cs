@@ -35,6 +35,16 @@ public class CustomTitleTests
     }
 
     [Fact]
+    public void ASettingsChangeTurnsJumpListsOnAndOff()
+    {
+        var host = Start();
+        var jumpLists = (JumpListRecentFileRetriever)host.Services.GetService(typeof(JumpListRecentFileRetriever));
+        Assert.False(jumpLists.IsEnabled);
+        host.Settings.Set(ConfigConstants.JUMP_LIST_RECENT_FILES_ENABLED, true);
+        Assert.True(jumpLists.IsEnabled);
+    }
+
+    [Fact]
     public void StartMovesUserRulesFromTheDataFolderButNeverReplacesTheUsersOwnFile()
     {
         var oldFile = Path.Combine(dataDir, "Plugins-CustomTitle.local-rules.xml");
