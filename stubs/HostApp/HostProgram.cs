@@ -64,16 +64,17 @@ public class HostProgram
 
         var assemblies = Parts.Select(Assembly.Load).ToArray();
         var contexts = assemblies.ToDictionary(a => a, a => CreateContext(dataDir, a.GetName().Name));
+        var types = assemblies.ToDictionary(a => a, LoadableTypes);
         foreach (var assembly in assemblies)
         {
-            foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in types[assembly].Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                 ((IServiceConfigurator)Create(type, null, contexts[assembly])).ConfigureServices(services);
         }
 
         Services = services.BuildServiceProvider();
         foreach (var assembly in assemblies)
         {
-            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in types[assembly].Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 Plugins.Add(Create(type, Services, contexts[assembly]));
         }
     }
@@ -84,7 +85,7 @@ public class HostProgram
     }
 
     /// <summary>The views need WPF, which does not run here: their types are left out.</summary>
-    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    private static Type[] LoadableTypes(Assembly assembly)
     {
         try
         {
@@ -92,7 +93,7 @@ public class HostProgram
         }
         catch (ReflectionTypeLoadException e)
         {
-            return e.Types.Where(t => t != null);
+            return e.Types.Where(t => t != null).ToArray();
         }
     }
 
