@@ -216,18 +216,19 @@ public class HostProgram
             case "search" when args.Length is 4 or 5:
                 Print(host.Search(host.LoadTimeline(File.ReadAllText(args[1])), DateTime.Parse(args[2]), DateTime.Parse(args[3]), args.ElementAtOrDefault(4)));
                 return 0;
-            case "document" when args.Length is 3 or 4:
+            case "document" when args.Length is >= 3 and <= 5:
             {
                 var application = new ApplicationInfo
                 {
-                    ProcessName = args[1], WindowTitle = args[2], ProcessId = args.Length == 4 ? int.Parse(args[3]) : null
+                    ProcessName = args[1], WindowTitle = args[2], ProcessId = args.Length >= 4 ? int.Parse(args[3]) : null,
+                    WindowHandle = args.Length == 5 ? nint.Parse(args[4]) : 0
                 };
                 var document = host.GetDocument(application, Console.Error);
                 Console.WriteLine(document == null ? "no document" : $"{document.DocumentName}\t{document.DocumentGroupName}\t{document.DocumentType}");
                 return 0;
             }
             default:
-                Console.Error.WriteLine("usage: plugins | dayview <timeline.json> <from> <to> | search <timeline.json> <first-day> <last-day> [query] | document <process> <title> [process-id]");
+                Console.Error.WriteLine("usage: plugins | dayview <timeline.json> <from> <to> | search <timeline.json> <first-day> <last-day> [query] | document <process> <title> [process-id] [window-handle]");
                 return 2;
         }
     }

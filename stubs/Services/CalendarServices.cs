@@ -26,6 +26,7 @@ public class CalendarServices : IAsyncDisposable
 
     private readonly WebApplication app;
     private readonly JObject data;
+    private readonly X509Certificate2 certificate;
 
     /// <summary>Where the parts' base addresses point.</summary>
     public string Office365Api => HttpAddress + "/v1.0";
@@ -39,7 +40,7 @@ public class CalendarServices : IAsyncDisposable
         this.data = data;
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        var certificate = TrustedCertificate();
+        certificate = TrustedCertificate();
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
             kestrel.Listen(IPAddress.Loopback, httpPort);
@@ -64,7 +65,14 @@ public class CalendarServices : IAsyncDisposable
         return services;
     }
 
-    public ValueTask DisposeAsync() => app.DisposeAsync();
+    /// <summary>Stops the services and takes their certificate out of the root store; another running stand-in keeps its own.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        await app.DisposeAsync();
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Remove(certificate);
+    }
 
     public static async Task Main(string[] args)
     {
@@ -82,11 +90,11 @@ public class CalendarServices : IAsyncDisposable
 
     /// <summary>
     /// A self-signed certificate for 127.0.0.1, put in the current user's root store so the .NET
-    /// client trusts it; an earlier one of these is taken out first.
+    /// client trusts it while these services run; its own name keeps it apart from another stand-in's.
     /// </summary>
     private static X509Certificate2 TrustedCertificate()
     {
-        const string subject = "CN=calendar services stand-in";
+        var subject = $"CN=calendar services stand-in {Guid.NewGuid()}";
         using var key = RSA.Create(2048);
         var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
@@ -98,7 +106,6 @@ public class CalendarServices : IAsyncDisposable
 
         using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
-        store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, subject, false));
         store.Add(X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert)));
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
