@@ -167,9 +167,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					continue;
 				}
 
+				// As above, a timed item outside the period, which the widened fetch window returns, is skipped.
+				if (!calendarActivity.IsAllDayEvent
+					&& (((DateTime)calendarActivity.Start).ToLocalTime() > endDate || ((DateTime)calendarActivity.End).ToLocalTime() < startDate))
+				{
+					continue;
+				}
+
 				var activity = getNewActivity();				
-				// Every non-all-day item is kept and clipped here without an overlap test, so an
-				// item outside the period can end before it starts.
 				activity.SourceId = calendarActivity.ItemId.Id;
 
 				activity.DisplayName = calendarActivity.Subject +
