@@ -8,6 +8,7 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 [Collection("calendar services")]
@@ -56,6 +57,27 @@ public class GoogleCalendarTests(CalendarServicesFixture fixture)
 
         Assert.Equal("Work|Holiday|2026-12-14 00:00|2026-12-15 00:00", found[0]);
         Assert.Equal("Work|Night shift|2026-12-13 23:00|2026-12-14 00:00", found.Last());
+    }
+
+    [Fact]
+    public void AnAllDayEventShowsOnEachDayItCovers()
+    {
+        var allDay = Host.Search(SampleTimeline(), Day.AddDays(-2), Day.AddDays(2), null).Where(a => !a.IsActive).Select(Row);
+
+        Assert.Equal(new[]
+        {
+            "Work|Holiday|2026-12-15 00:00|2026-12-16 00:00",
+            "Work|Holiday|2026-12-14 00:00|2026-12-15 00:00",
+            "Work|Trip|2026-12-13 00:00|2026-12-14 00:00"
+        }, allDay);
+    }
+
+    [Fact]
+    public void ThePrimaryCalendarComesChecked()
+    {
+        var calendars = Host.Services.GetRequiredService<GoogleCalendarService>().GetCalendarList("sample").Result;
+
+        Assert.Equal(new[] { "work" }, calendars.Where(c => c.IsChecked).Select(c => c.Id));
     }
 
     [Fact]

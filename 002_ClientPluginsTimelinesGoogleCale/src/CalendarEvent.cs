@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var eventStartForCalendarTimeZone = new DateTimeOffset(eventStart.Ticks, timezoneInfo.GetUtcOffset(eventStart));
 
             var eventEnd = isAllDay
-                ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(-1)
+                ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
                 : ParseDateTimeOffset(googleEvent.End.DateTimeRaw);
             // Uses the start's offset, so an event spanning a daylight-saving change keeps one
             // offset for both ends.

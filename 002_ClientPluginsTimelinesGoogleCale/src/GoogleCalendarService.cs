@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             using var service = await CreateService(key);
             var calendars = await service.CalendarList.List().ExecuteAsync();
             return calendars.Items
-                .Select(c => new GoogleCalendarListItem { Id = c.Id, Name = c.Summary, IsDefault = c.Primary == true })
+                .Select(c => new GoogleCalendarListItem { Id = c.Id, Name = c.Summary, IsDefault = c.Primary == true, IsChecked = c.Primary == true })
                 .ToArray();
         }
 
