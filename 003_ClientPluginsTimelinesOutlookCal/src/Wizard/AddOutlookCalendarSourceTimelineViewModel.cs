@@ -95,13 +95,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return Task.Run(() => Application.Current.Dispatcher.Invoke(IsOkToSave));
         }
 
+        /// <summary>
+        /// False, with the error shown, when no calendar is checked; else the timeline is saved.
+        /// </summary>
         private bool IsOkToSave()
         {
+            var checkedCalendars = (Calendars ?? Array.Empty<OutlookCalendarModelItem>()).Where(c => c.IsChecked).ToArray();
+            if (!checkedCalendars.Any())
+            {
+                Error = new ArgumentException("Timeline/Edit/OutlookCalendar/NoneSelectedError");
+                return false;
+            }
+
             var timeline = (OutlookCalendarTimeline)(State.EditedTimeline
                 ?? _timelineFactory.Create(OutlookCalendarPlugin.SourceTypeName, OutlookCalendarPlugin.TimelineTypeName));
             timeline.UseCategories = UseCategories;
-            timeline.OutlookCalendars = (Calendars ?? Array.Empty<OutlookCalendarModelItem>())
-                .Where(c => c.IsChecked)
+            timeline.OutlookCalendars = checkedCalendars
                 .Select(c => new OutlookCalendar
                 {
                     Name = c.OutlookCalendarFolder.Name,
