@@ -160,16 +160,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 			foreach (var calendarActivity in calendarItem)
 			{
+				var start = ((DateTime)calendarActivity.Start).ToLocalTime();
+				var end = ((DateTime)calendarActivity.End).ToLocalTime();
+
 				// Same all-day rule as above, comparing against the start converted to local time.
 				if (calendarActivity.IsAllDayEvent
-					&& startDate.GetShiftedTime(dayStartShift) != ((DateTime)calendarActivity.Start).ToLocalTime())
+					&& startDate.GetShiftedTime(dayStartShift) != start)
 				{
 					continue;
 				}
 
 				// As above, a timed item outside the period, which the widened fetch window returns, is skipped.
-				if (!calendarActivity.IsAllDayEvent
-					&& (((DateTime)calendarActivity.Start).ToLocalTime() > endDate || ((DateTime)calendarActivity.End).ToLocalTime() < startDate))
+				if (!calendarActivity.IsAllDayEvent && (start > endDate || end < startDate))
 				{
 					continue;
 				}
@@ -196,9 +198,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				}
 				else
 				{
-					activity.StartTime = (startDate > ((DateTime)calendarActivity.Start).ToLocalTime() ? startDate : ((DateTime)calendarActivity.Start).ToLocalTime());
+					activity.StartTime = (startDate > start ? startDate : start);
 				
-					activity.EndTime = (endDate < ((DateTime)calendarActivity.End).ToLocalTime() ? endDate : ((DateTime)calendarActivity.End).ToLocalTime());
+					activity.EndTime = (endDate < end ? endDate : end);
 				}
 
 				activities.Add(activity);
