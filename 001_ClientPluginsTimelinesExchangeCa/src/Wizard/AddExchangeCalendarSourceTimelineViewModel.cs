@@ -188,6 +188,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 await _office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date, null);
                 
                 IsAuthSuccess = true;
+                ConnectionStatusVisible = true;
 
             }
             catch (Exception exc)
