@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ClientPlugins.Timelines.ExchangeCalendar;
@@ -29,7 +30,10 @@ public class ExchangeCalendarTests(CalendarServicesFixture fixture)
     public void TheDayViewShowsTheDaysAppointmentsInTheMailboxZone()
     {
         var timeline = Host.LoadTimeline(File.ReadAllText(CalendarServicesFixture.Repo("stubs/samples/office365-timeline.json")));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var (result, error) = Host.LoadDayView(timeline, Day, Day.AddDays(1));
+        CultureInfo.CurrentCulture = culture;
 
         Assert.Null(error);
         var allDay = new DateTimeOffset(Day).ToString("yyyy-MM-dd HH:mm zzz");

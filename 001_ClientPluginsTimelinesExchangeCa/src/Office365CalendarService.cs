@@ -55,9 +55,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
         {
-            // The dates are formatted with the current culture's default DateTime format, not a
-            // fixed ISO form.
-            var message = $"/me/calendarview?startDateTime={from}&endDateTime={to}";
+            var message = $"/me/calendarview?startDateTime={from:s}&endDateTime={to:s}";
             var result = await SendAsync(message, timeline).ConfigureAwait(false);
 
             var value = JToken.Parse(result)["value"];
