@@ -11,7 +11,6 @@ public class ExchangeCalendarTests(CalendarServicesFixture fixture)
 {
     private const string TypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
     private static readonly DateTime Day = new(2026, 12, 14);
-    private static readonly TimeSpan Cet = TimeSpan.FromHours(1);
 
     private static string Row(Activity a) => $"{a.DisplayName}|{a.StartTime:yyyy-MM-dd HH:mm zzz}|{a.EndTime:yyyy-MM-dd HH:mm zzz}|{a.IsActive}";
 
