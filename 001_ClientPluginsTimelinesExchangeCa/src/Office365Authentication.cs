@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             catch (Exception ex)
             {
                 // Only a UI-required failure falls back to interactive sign-in; other errors are
-                // logged and the stored credentials stay unchanged.
+                // logged and passed on, so the caller does not go on with the expired credentials.
                 if (ex is MsalUiRequiredException)
                 {
                     await AuthenticateAsync().ConfigureAwait(false);
@@ -87,6 +87,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 else
                 {
                     ApplicationLog.WriteError(ex);
+                    throw;
                 }
             }
         }
