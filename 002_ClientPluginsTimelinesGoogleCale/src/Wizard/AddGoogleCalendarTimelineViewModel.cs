@@ -163,7 +163,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Timeline/Name"] : State.EditedTimeline.DisplayName;
-                await SetCalendarList();
+                try
+                {
+                    await SetCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Only a new timeline can start sign-in; an edited timeline loads its calendars with
@@ -284,8 +291,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Every timeline saved here is set to refresh once a minute, whether new or edited.
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
-            // Throws NullReferenceException if no calendar list has been loaded yet.
-            var calendars = CalendarList.Where(c => c.IsChecked).ToArray();
+            // With no calendar list loaded, no calendar is checked.
+            var calendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
             if (!calendars.Any())
             {
                 // The message is a translation key passed as the exception text; setting Error
