@@ -119,12 +119,13 @@ namespace Plugins.CustomTitle
         private void WatcherRenamed(object o, RenamedEventArgs e)
         {
             // Fires when the folder is renamed away or back while the file exists inside, or when
-            // the file itself is renamed away.
+            // the file itself is renamed away or another file is renamed onto it.
             if ((string.Compare(e.OldFullPath, pathDir, StringComparison.OrdinalIgnoreCase) == 0
                     && File.Exists(Path.Combine(e.FullPath, fileName)))
                 || (string.Compare(e.FullPath, pathDir, StringComparison.OrdinalIgnoreCase) == 0
                     && File.Exists(Path.Combine(e.FullPath, fileName)))
-                || string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) ==0)
+                || string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) ==0
+                || string.Compare(e.FullPath, path, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 this.Execute();
             }
