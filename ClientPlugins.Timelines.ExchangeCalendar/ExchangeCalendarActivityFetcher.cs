@@ -25,23 +25,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAll)
         {
-            Func<Group> dummyGroup = () => _timelineEntityFactory.Create<Group>(timeline);
-            Func<Activity> dummyActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
+            Func<Group> getNewGroup = () => _timelineEntityFactory.Create<Group>(timeline);
+            Func<Activity> getNewActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
             // Credentials are refreshed on every enumeration, before any fetch, so each call uses
             // current sign-in details.
-            Office365Credentials.Update(_credentials, _globalAppSettings, _ipe, dummyGroup, dummyActivity, LogDestination.Plugin);
+            Office365Credentials.Update(_credentials, _globalAppSettings, _ipe, getNewGroup, getNewActivity, LogDestination.Plugin);
 
             // Being an iterator, nothing here runs until the caller starts enumerating; the
             // credential refresh happens then too.

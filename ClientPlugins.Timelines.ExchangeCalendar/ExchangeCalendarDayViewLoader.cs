@@ -26,12 +26,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -46,12 +46,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
-                    Func<Group> dummyGroup = () => _timelineEntityFactory.Create<Group>(timeline);
-                    Func<Activity> dummyActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
+                    Func<Group> getNewGroup = () => _timelineEntityFactory.Create<Group>(timeline);
+                    Func<Activity> getNewActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
                     // Credentials are refreshed once per timeline, just before that timeline's
                     // appointments are fetched.
-                    Office365Credentials.Update(_credentials, _globalAppSettings, _ipe, dummyGroup, dummyActivity, LogDestination.Plugin);
+                    Office365Credentials.Update(_credentials, _globalAppSettings, _ipe, getNewGroup, getNewActivity, LogDestination.Plugin);
 
                     // No query filter is applied here, so every appointment in the time range is
                     // loaded.

@@ -27,14 +27,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			TimeSpan dayStartShift)
 		{
 			// Exchange credentials take precedence; the access-token path is used only when either
-			// the password or the server URL property is missing.
+			// the password or the user name property is missing.
 			if (timeline.Properties.TryGetValue(ResourceStrings.GetString(12341), out var passwordEncrypted) &&
-				timeline.Properties.TryGetValue(ResourceStrings.GetString(12390), out var exchangeUrl))
+				timeline.Properties.TryGetValue(ResourceStrings.GetString(12390), out var username))
 			{
 				// The fetch window is widened by a day on each side so events that straddle the
 				// period edges or a shifted day start are still returned; clipping happens
 				// afterwards.
-				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)exchangeUrl, decryptPassword.Invoke((string)passwordEncrypted), from.AddDays(-1), to.AddDays(1));
+				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)username, decryptPassword.Invoke((string)passwordEncrypted), from.AddDays(-1), to.AddDays(1));
 				return GetActivities(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 			}
 			
@@ -160,8 +160,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 			foreach (var calendarActivity in calendarItem)
 			{
-				var start = ((DateTime)calendarActivity.Start).ToLocalTime();
-				var end = ((DateTime)calendarActivity.End).ToLocalTime();
+				var start = calendarActivity.Start.ToLocalTime();
+				var end = calendarActivity.End.ToLocalTime();
 
 				// Same all-day rule as above, comparing against the start converted to local time.
 				if (calendarActivity.IsAllDayEvent

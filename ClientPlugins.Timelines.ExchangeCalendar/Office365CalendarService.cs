@@ -106,14 +106,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 client.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
                 client.DefaultRequestHeaders.Authorization = headerValue;
                 HttpResponseMessage res = await client.GetAsync(AuthenticationConstants.CalendarApiBaseAddress + url).ConfigureAwait(false);
-                var ressult = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var result = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 // The body is read before the status check so a failure message can include the
                 // service's error text.
                 if (!res.IsSuccessStatusCode)
-                    throw new Exception($"Request: {url} failed:{Environment.NewLine} Statues: {res.StatusCode}{Environment.NewLine} Message: {ressult}");
+                    throw new Exception($"Request: {url} failed:{Environment.NewLine} Statues: {res.StatusCode}{Environment.NewLine} Message: {result}");
 
-                return ressult;
+                return result;
             }
         }
 

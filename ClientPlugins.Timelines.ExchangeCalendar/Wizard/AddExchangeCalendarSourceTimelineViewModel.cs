@@ -123,7 +123,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials,
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
@@ -131,7 +131,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             _credentials = credentials;
             _authentication = authentication;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
 
             Name = Translation.Current["Exchange Calendar"];
