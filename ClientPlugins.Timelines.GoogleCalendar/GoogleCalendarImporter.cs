@@ -32,20 +32,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             IEnumerable<Activity> ProcessCalendarGroup(CalendarGroup calendarGroup)
             {
-                var displayText = createGroup();
+                var activityGroup = createGroup();
                 // Copies the group's default name into DisplayKey before DisplayName is replaced
                 // by the calendar title.
-                displayText.DisplayKey = displayText.DisplayName;
-                displayText.SourceId = calendarGroup.Id;
-                displayText.DisplayName = calendarGroup.Title;
-                displayText.Color = calendarGroup.Color;
+                activityGroup.DisplayKey = activityGroup.DisplayName;
+                activityGroup.SourceId = calendarGroup.Id;
+                activityGroup.DisplayName = calendarGroup.Title;
+                activityGroup.Color = calendarGroup.Color;
                 var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
                 // CalendarEvents must not be null here, or the query throws when enumerated.
                 return from calendarEvent in calendarGroup.CalendarEvents
                        let calendarEventInTimelineRange = IsEventInTimelineRange(calendarEvent, dayStartShift)
                        where calendarEventInTimelineRange
-                       select GetCalendarEventActivity(displayText, calendarEvent, @from, to, createActivity);
+                       select GetCalendarEventActivity(activityGroup, calendarEvent, @from, to, createActivity);
             }
 
             bool IsEventInTimelineRange(CalendarEvent calendarEvent, DayStartShift dayStartShift)

@@ -225,9 +225,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // The credential is stored under this page's key, which is also used below to fetch
             // the calendar list.
-            var userCredential = await googleCalendarService.GetCredentialsAsync(guid, cancellationToken);
-
-            credential = userCredential;
+            credential = await googleCalendarService.GetCredentialsAsync(guid, cancellationToken);
 
             return credential != null;
         }
