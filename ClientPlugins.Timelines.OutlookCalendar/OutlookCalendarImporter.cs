@@ -116,7 +116,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // Subject groups are keyed by the lower-cased subject, and the key is
                     // case-insensitive. A new dictionary is made for each calendar, so the same
                     // subject in two calendars gives two groups.
-                    var col = new Dictionary<string, Group>();
+                    var subjectGroups = new Dictionary<string, Group>();
                     var appointmentItem = InvokeMethod(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
                     while (appointmentItem != null)
                     {
@@ -149,18 +149,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             {
                                 // The group keeps the casing of the first subject seen. Later
                                 // subjects that differ only in case join that group.
-                                var categoryToLower = subject;
-                                if (!col.ContainsKey(categoryToLower.ToLower()))
+                                if (!subjectGroups.ContainsKey(subject.ToLower()))
                                 {
                                     var group = getNewGroup();
-                                    group.DisplayName = categoryToLower;
+                                    group.DisplayName = subject;
                                     group.DisplayKey = group.DisplayName;
-                                    group.Color = RandomColorGenerator.GetRandomColor(categoryToLower);
-                                    group.SourceId = categoryToLower;
-                                    col.Add(categoryToLower.ToLower(), group);
+                                    group.Color = RandomColorGenerator.GetRandomColor(subject);
+                                    group.SourceId = subject;
+                                    subjectGroups.Add(subject.ToLower(), group);
                                 }
 
-                                evt.Group = col[categoryToLower.ToLower()];
+                                evt.Group = subjectGroups[subject.ToLower()];
                             }
 
                             // Location comes first and body follows on a new line. When there is

@@ -48,13 +48,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 (rv, p, a, d) => "/ClientPlugins.Timelines.OutlookCalendar;component/Images/Icons.png?height=12";
 
 
-            // The factory lambda builds a fresh timeline each call, passing the literal type name
-            // for both type and generic type.
+            // The factory lambda builds a fresh timeline each call, passing the source type name
+            // as its type and the timeline type name as its generic type.
             timelineTypeFactory.Register(
                 () => new OutlookCalendarTimeline(
                     timelineType,
-                    "ManicTime/OutlookCalendar",
-                    "ManicTime/OutlookCalendar",
+                    SourceTypeName,
+                    TimelineTypeName,
                     t =>
                     {
                         return t.TimelineType.GetDefaultDisplayName();
