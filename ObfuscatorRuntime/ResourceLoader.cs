@@ -27,9 +27,9 @@ internal class ResourceLoader
 
         private ResourceStore()
         {
-            // The resource stream passes through v.di before any table is read, so ReadTables only
-            // ever sees the output of v.di.
-            Stream stream = v.di(
+            // The resource stream passes through ResourceDecryptor.Decrypt before any table is read,
+            // so ReadTables only ever sees the output of ResourceDecryptor.Decrypt.
+            Stream stream = ResourceDecryptor.Decrypt(
                 Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameProvider.Invoke()));
             ReadTables(stream);
         }
@@ -195,7 +195,7 @@ internal class ResourceLoader
     public static Array DeserializeArray(byte[] data)
     {
         // The stream is disposed after decoding, so ReadObject must not keep any reference to it.
-        using (Stream stream = v.di(new MemoryStream(data)))
+        using (Stream stream = ResourceDecryptor.Decrypt(new MemoryStream(data)))
         {
             return ResourceStore.ReadObject(stream);
         }

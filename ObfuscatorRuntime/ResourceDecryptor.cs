@@ -2,9 +2,9 @@
 // decoded here, and the stream is handed back unchanged.
 using System.IO;
 
-internal static class v
+internal static class ResourceDecryptor
 {
-    internal static Stream di(Stream stream)
+    internal static Stream Decrypt(Stream stream)
     {
         return stream;
     }
