@@ -24,7 +24,7 @@ public class CustomTitlePlugin : IDisposable
         // Migrates a rules file left in the data folder to the retriever's rules path. Its
         // contents win over a rules file there that still holds only the default text. Otherwise
         // the existing file is kept and the old one stays put.
-        MoveAndBackupSettings(Path.Combine(settingsSnapshot.DataDir(), "Plugins-CustomTitle.local-rules.xml"),
+        MoveAndBackupSettings(Path.Combine(settingsSnapshot.DataDir(), Constants.LocalRulesFileName),
                                      m_customTitleRetreiver.GetLocalRulesFilePath());
         // Runs after the migration so a moved file is never overwritten by the default text.
         MoveAndBackupSettings(m_customTitleRetreiver.GetLocalRulesFilePath());
@@ -42,40 +42,40 @@ public class CustomTitlePlugin : IDisposable
         m_jumpListRecentFileRetriever.SetIsEnabled(isEnabled);
     }
 
-    private void MoveAndBackupSettings(string newConfigFilePath, string oldConfigFilePath)
+    private void MoveAndBackupSettings(string oldConfigFilePath, string newConfigFilePath)
     {
         try
         {
-            if (File.Exists(newConfigFilePath) == false)
+            if (File.Exists(oldConfigFilePath) == false)
             {
                 return;
             }
 
             // A file that only holds the default text carries no user rules, so it is deleted
             // rather than moved.
-            if (File.ReadAllText(newConfigFilePath) == Resource.DefaultMessage)
+            if (File.ReadAllText(oldConfigFilePath) == Resource.DefaultMessage)
             {
-                File.Delete(newConfigFilePath);
+                File.Delete(oldConfigFilePath);
                 return;
             }
 
-            if (File.Exists(oldConfigFilePath))
+            if (File.Exists(newConfigFilePath))
             {
                 // A rules file with real content at the destination is never replaced. The source
                 // file is then left where it is.
-                if (File.ReadAllText(oldConfigFilePath) != Resource.DefaultMessage)
+                if (File.ReadAllText(newConfigFilePath) != Resource.DefaultMessage)
                 {
                     return;
                 }
 
-                File.Delete(oldConfigFilePath);
+                File.Delete(newConfigFilePath);
             }
             else
             {
-                CreateParentDirectory(oldConfigFilePath);
+                CreateParentDirectory(newConfigFilePath);
             }
 
-            File.Move(newConfigFilePath, oldConfigFilePath);
+            File.Move(oldConfigFilePath, newConfigFilePath);
         }
         catch (Exception ex)
         {
@@ -83,21 +83,21 @@ public class CustomTitlePlugin : IDisposable
         }
     }
 
-    private void MoveAndBackupSettings(string oldConfigFilePath)
+    private void MoveAndBackupSettings(string configFilePath)
     {
         try
         {
-            if (File.Exists(oldConfigFilePath))
+            if (File.Exists(configFilePath))
             {
                 return;
             }
 
-            CreateParentDirectory(oldConfigFilePath);
+            CreateParentDirectory(configFilePath);
             // Seeds an empty rules file only when none exists, so existing rules are never
             // overwritten.
-            File.WriteAllText(oldConfigFilePath, Resource.DefaultMessage);
+            File.WriteAllText(configFilePath, Resource.DefaultMessage);
 
-            ApplicationLog.WriteInfo("{0} has been backuped to config folder", oldConfigFilePath);
+            ApplicationLog.WriteInfo("{0} has been backuped to config folder", configFilePath);
         }
         catch (Exception ex)
         {

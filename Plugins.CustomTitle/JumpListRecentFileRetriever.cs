@@ -12,7 +12,7 @@ namespace Plugins.CustomTitle;
 
 public class JumpListRecentFileRetriever {
   private readonly TimeSpan fileMaxAge = TimeSpan.FromDays(7);
-  private readonly string[] existFolders = { @"%userprofile%\Documents", @"%userprofile%\Desktop" };
+  private readonly string[] excludedFolders = { @"%userprofile%\Documents", @"%userprofile%\Desktop" };
   private readonly Dictionary<string, AutomaticDestinationWithTimestamp> jumpListCache;
 
   /// <summary>
@@ -193,7 +193,7 @@ public class JumpListRecentFileRetriever {
         }
       })
       .Where(obj => obj is not null)
-      .OrderByDescending(practice => practice!.Value.LastModified)
+      .OrderByDescending(entry => entry!.Value.LastModified)
       .ToArray();
 
     var recentEntry = entries.FirstOrDefault(value => IsMatchingPath(value!.Value.Name, title));
@@ -208,11 +208,11 @@ public class JumpListRecentFileRetriever {
     }
   }
 
-  private bool culturesRegistered = false;
+  private bool codePagesRegistered = false;
 
   private void EnsureInitialized() {
     lock (initializationLock) {
-      if (culturesRegistered) {
+      if (codePagesRegistered) {
         return;
       }
 
@@ -220,25 +220,25 @@ public class JumpListRecentFileRetriever {
       // stops repeat registration across threads.
       Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-      culturesRegistered = true;
+      codePagesRegistered = true;
     }
   }
 
-  internal static bool IsMatchingPath(string? previousTitle, string currentTitle) {
-    if (string.IsNullOrEmpty(previousTitle)) {
+  internal static bool IsMatchingPath(string? fileName, string title) {
+    if (string.IsNullOrEmpty(fileName)) {
       return false;
     }
 
     // Only the prefix is compared ignoring case; the remainder check below is ordinal.
-    if (previousTitle.StartsWith(currentTitle, StringComparison.OrdinalIgnoreCase)) {
-      var title = previousTitle.Substring(currentTitle.Length);
+    if (fileName.StartsWith(title, StringComparison.OrdinalIgnoreCase)) {
+      var suffix = fileName.Substring(title.Length);
       // Accepts a name equal to the title or the title followed by " - " and text with no further
       // hyphen, e.g. "Report" matches "Report - Notes" but not "Report - A-B".
-      if (title.StartsWith(" - ") && title.LastIndexOf('-') == title.IndexOf('-')) {
+      if (suffix.StartsWith(" - ") && suffix.LastIndexOf('-') == suffix.IndexOf('-')) {
         return true;
       }
 
-      if (title == string.Empty) {
+      if (suffix == string.Empty) {
         return true;
       }
     }
@@ -260,6 +260,6 @@ public class JumpListRecentFileRetriever {
 
     // Jump list files whose name equals one of these strings are excluded; the entries are
     // compared unexpanded.
-    return existFolders.Contains(file.AppId) is false;
+    return excludedFolders.Contains(file.AppId) is false;
   }
 }

@@ -50,7 +50,7 @@ internal class Resource {
 
     internal static string DefaultMessage {
         get {
-            return Manager.GetString("FileTitleSuffix", resourceCulture);
+            return Manager.GetString("DefaultMessage", resourceCulture);
         }
     }
 }
