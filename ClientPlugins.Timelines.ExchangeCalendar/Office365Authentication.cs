@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 await clientApp.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync();
 
-            globalCredentials.SetGlobalCredentials(result, serializedTokenCache, "MsalV3");
+            globalCredentials.SetGlobalCredentials(result, serializedTokenCache, MsalV3Format);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -73,7 +73,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var result =
                     await clientApp.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 
-                globalCredentials.SetGlobalCredentials(result, serializedTokenCache, "MsalV3");
+                globalCredentials.SetGlobalCredentials(result, serializedTokenCache, MsalV3Format);
                 clientApp = null;
             }
             catch (Exception ex)

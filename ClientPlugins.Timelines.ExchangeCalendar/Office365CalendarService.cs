@@ -97,8 +97,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await EnsureValidCredentials(timeline).ConfigureAwait(false);
             AuthenticationHeaderValue headerValue = new AuthenticationHeaderValue("Bearer", _credentials.AccessToken);
-            HttpClient client = new HttpClient();
-            using (client)
+            using (HttpClient client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Asks the service to return event times in UTC rather than the mailbox's own time

@@ -16,8 +16,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri url = ServiceAddress;
-
             BasicHttpBinding binding = new BasicHttpBinding();
             // Transport security means HTTPS carries the credentials; basic credentials are only
             // sent over it.
@@ -25,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 
-            EndpointAddress endpoint = new EndpointAddress(url);
+            EndpointAddress endpoint = new EndpointAddress(ServiceAddress);
             ExchangeServicePortTypeClient svc = new ExchangeServicePortTypeClient(binding, endpoint);
             svc.ClientCredentials.UserName.UserName = username;
             svc.ClientCredentials.UserName.Password = password;
