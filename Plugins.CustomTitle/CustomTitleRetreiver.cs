@@ -62,12 +62,7 @@ namespace Plugins.CustomTitle
         {
             get
             {
-                var result = _commonRulesFile;
-                if (result == null)
-                {
-                    result = _commonRulesFile = GetCommonRulesFilePath();
-                }
-                return result;
+                return _commonRulesFile ??= GetCommonRulesFilePath();
             }
         }
 
@@ -75,16 +70,10 @@ namespace Plugins.CustomTitle
         {
             get
             {
-                var result = _rules;
-                if (result == null)
-                {
-                    // Local rules come first, so they are tried before shared ones, and the first
-                    // matching rule wins. TitleRule does not override equality, so Union keeps
-                    // every rule. Reading LocalRulesFile here also starts the watcher on first
-                    // use.
-                    result = _rules = ReadFile(LocalRulesFile).Union(ReadFile(CommonRulesFile)).ToArray();
-                }
-                return result;
+                // Local rules come first, so they are tried before shared ones, and the first
+                // matching rule wins. TitleRule does not override equality, so Union keeps every
+                // rule. Reading LocalRulesFile here also starts the watcher on first use.
+                return _rules ??= ReadFile(LocalRulesFile).Union(ReadFile(CommonRulesFile)).ToArray();
             }
         }
 
